@@ -296,9 +296,7 @@ namespace ControlServiceUI
             if (ProcessCS != null)
             {
                 var diff = DateTime.Now - ProcessCS.StartTime;
-                // The "hh" format is the hours part only, so days are dropped. An uptime of 1 day
-                // 2 h 5 min shows as "02:05:00".
-                CsTimeTrack = "Uptime: " + diff.ToString(@"hh\:mm\:ss");
+                CsTimeTrack = "Uptime: " + $@"{(int)diff.TotalHours:00}:{diff:mm\:ss}";
             }
             else
             {
@@ -308,7 +306,7 @@ namespace ControlServiceUI
             if (ProcessAG != null)
             {
                 var diff = DateTime.Now - ProcessAG.StartTime;
-                AgTimeTrack = "Uptime: " + diff.ToString(@"hh\:mm\:ss");
+                AgTimeTrack = "Uptime: " + $@"{(int)diff.TotalHours:00}:{diff:mm\:ss}";
             }
             else
             {
@@ -401,7 +399,7 @@ namespace ControlServiceUI
                     MessageBox.Show("SQL database validation failed. Contact technical support.\r\n\r\nThe previous version of Agent will run",
                             "SQL error", MessageBoxButton.OK, MessageBoxImage.Information);
 
-                    this.ProcessAG = LaunchModule.StartStop(this.ProcessCS, MainWindow.AgentProcName, true);
+                    this.ProcessAG = LaunchModule.StartStop(this.ProcessAG, MainWindow.AgentProcName, true);
                 }
             }
             catch // if process was closed with window close in TopMenu
@@ -442,7 +440,7 @@ namespace ControlServiceUI
             {
                 // Exit code _sqlCodeError means the database check failed. StartStop with true
                 // starts the previous version instead.
-                if (this.ProcessCS?.ExitCode == _sqlCodeError) // 13579 IS CODE ERROR
+                if (proc.ExitCode == _sqlCodeError) // 13579 IS CODE ERROR
                 {
                     MessageBox.Show("SQL database validation failed. Contact technical support.\r\n\r\nThe previous version of Control Service will run",
                             "SQL error", MessageBoxButton.OK, MessageBoxImage.Error);
