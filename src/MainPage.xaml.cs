@@ -293,7 +293,7 @@ namespace ControlServiceUI
 
         private void DispatcherTimer_Tick(object sender, EventArgs e)
         {
-            if (ProcessCS != null)
+            if (ProcessCS != null && !ProcessCS.HasExited)
             {
                 var diff = DateTime.Now - ProcessCS.StartTime;
                 CsTimeTrack = "Uptime: " + $@"{(int)diff.TotalHours:00}:{diff:mm\:ss}";
@@ -303,7 +303,7 @@ namespace ControlServiceUI
                 CsTimeTrack = "00:00:00";
             }
 
-            if (ProcessAG != null)
+            if (ProcessAG != null && !ProcessAG.HasExited)
             {
                 var diff = DateTime.Now - ProcessAG.StartTime;
                 AgTimeTrack = "Uptime: " + $@"{(int)diff.TotalHours:00}:{diff:mm\:ss}";
@@ -385,21 +385,24 @@ namespace ControlServiceUI
             this.AGStatusText = status;
             checkIsLaunched_Tick(this, null);
 
+            // Keep the started handle. The 5-second timer can set ProcessAG to null while this
+            // method waits for the exit.
+            var proc = this.ProcessAG;
+
             if (this.ProcessAG == null) return;
 
             await this.ProcessAG?.WaitForExitAsync();
 
-            // The timer tick may have cleared ProcessAG while this awaited the exit.
-            if (this.ProcessAG == null) return;
+            if (proc == null) return;
 
             try
             {
-                if (this.ProcessAG.ExitCode == _sqlCodeError)
+                if (proc.ExitCode == _sqlCodeError)
                 {
                     MessageBox.Show("SQL database validation failed. Contact technical support.\r\n\r\nThe previous version of Agent will run",
                             "SQL error", MessageBoxButton.OK, MessageBoxImage.Information);
 
-                    this.ProcessAG = LaunchModule.StartStop(this.ProcessAG, MainWindow.AgentProcName, true);
+                    this.ProcessAG = LaunchModule.StartStop(proc, MainWindow.AgentProcName, true);
                 }
             }
             catch // if process was closed with window close in TopMenu
@@ -503,15 +506,16 @@ namespace ControlServiceUI
                     // WaitForConnection.
                     _pipeServer.WaitForConnection();
 
+                    byte[] buffer = new byte[4096];
+                    // There is a single Read into 4096 bytes, so only a short message will
+                    // match. A client that sends nothing and closes gives an empty string,
+                    // which falls to ShowApplication. It reads here, off the UI thread.
+                    int bytesRead = _pipeServer.Read(buffer, 0, buffer.Length);
+
+                    string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+
                     this.Dispatcher.Invoke(() =>
                     {
-                        byte[] buffer = new byte[4096];
-                        // There is a single Read into 4096 bytes, so only a short message will
-                        // match. A client that sends nothing and closes gives an empty string,
-                        // which falls to ShowApplication.
-                        int bytesRead = _pipeServer.Read(buffer, 0, buffer.Length);
-
-                        string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                         var config = SettingsService.GetSettings();
                         // Only "Web is ready" with AutoOpenWeb on opens the web interface. Any
                         // other message, including "Web is ready" with AutoOpenWeb off, just
