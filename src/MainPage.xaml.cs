@@ -170,10 +170,10 @@ namespace ControlServiceUI
         private void CheckAnotherInstances()
         {
             var processes = Process.GetProcesses();
-            var myProc = processes.Where(p => p.Id != Process.GetCurrentProcess().Id
+            var anotherInstance = processes.Where(p => p.Id != Process.GetCurrentProcess().Id
                                                  && p.ProcessName == Process.GetCurrentProcess().ProcessName)
                                                  .FirstOrDefault();
-            if (myProc == null) return;
+            if (anotherInstance == null) return;
 
             SendMakeVisiblePipeMsg();
         }
@@ -453,7 +453,6 @@ namespace ControlServiceUI
                     // now running, so both stay on the same version after the fallback.
                     if (this.ProcessAG != null)
                     {
-                        var agProc = this.ProcessAG;
                         this.ProcessAG = LaunchModule.StartStop(this.ProcessAG, MainWindow.AgentProcName, false);
                         this.ProcessAG = LaunchModule.StartVersion(LaunchModule.GetProcessVersion(this.ProcessCS), MainWindow.AgentProcName);
                     }
@@ -555,7 +554,7 @@ namespace ControlServiceUI
             if (url == string.Empty)
                 return;
             
-            System.Diagnostics.Process p = new();
+            Process p = new();
             // UseShellExecute is needed so the URL opens in the default browser instead of being
             // run as a file.
             p.StartInfo.UseShellExecute = true;
