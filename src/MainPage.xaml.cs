@@ -23,9 +23,9 @@ namespace ControlServiceUI
         /// <summary>
         /// The default fill #e06363 is the same colour the tick uses for "Disabled".
         /// </summary>
-        public static DependencyProperty CSProperty = DependencyProperty.Register("CSColor", typeof(Brush), typeof(MainPage),
+        public static DependencyProperty CSColorProperty = DependencyProperty.Register("CSColor", typeof(Brush), typeof(MainPage),
             new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#e06363")));
-        public static DependencyProperty AGProperty = DependencyProperty.Register("AGColor", typeof(Brush), typeof(MainPage),
+        public static DependencyProperty AGColorProperty = DependencyProperty.Register("AGColor", typeof(Brush), typeof(MainPage),
             new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#e06363")));
 
         public static DependencyProperty OnOffCSProperty =
@@ -234,8 +234,8 @@ namespace ControlServiceUI
 
         public Brush CSColor
         {
-            get => (Brush)GetValue(CSProperty);
-            set => SetValue(CSProperty, value);
+            get => (Brush)GetValue(CSColorProperty);
+            set => SetValue(CSColorProperty, value);
         }
 
         public Visibility IsCSLaunched
@@ -252,8 +252,8 @@ namespace ControlServiceUI
 
         public Brush AGColor
         {
-            get => (Brush)GetValue(AGProperty);
-            set => SetValue(AGProperty, value);
+            get => (Brush)GetValue(AGColorProperty);
+            set => SetValue(AGColorProperty, value);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
