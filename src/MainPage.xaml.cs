@@ -132,10 +132,10 @@ namespace ControlServiceUI
                 // _mainWindow only through ?., so it tolerates the null. Each handler runs
                 // synchronously up to its first await.
                 if (commandLine.Contains("-controlservice"))
-                    this.OnOffCS_MouseLeftButtonDown(this, null);
+                    this.OnOffCS_Click(this, null);
 
                 if (commandLine.Contains("-agent"))
-                    this.OnOffAG_MouseLeftButtonDown(this, null);
+                    this.OnOffAG_Click(this, null);
 
                 _mainWindow = mainWindow;
                 UIVersionTextBlock.Text = "Version: " + Convert.ToString(typeof(MainWindow).Assembly.GetName().Version);
@@ -286,7 +286,7 @@ namespace ControlServiceUI
             checkIsLaunched.Start();
         }
 
-        private void GoToSettings_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private void GoToSettings_Click(object sender, RoutedEventArgs e)
         {
             _mainWindow.GoToPage(typeof(SettingsPage));
         }
@@ -360,7 +360,7 @@ namespace ControlServiceUI
             });
         }
 
-        private async void OnOffAG_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private async void OnOffAG_Click(object sender, RoutedEventArgs e)
         {
             if (LaunchModule.GetInstalledVersions(MainWindow.AgentProcName).Count == 0)
             {
@@ -414,7 +414,7 @@ namespace ControlServiceUI
             checkIsLaunched_Tick(this, null);
         }
 
-        private async void OnOffCS_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private async void OnOffCS_Click(object sender, RoutedEventArgs e)
         {
             if (LaunchModule.GetInstalledVersions(MainWindow.ControlServiceProcName).Count == 0)
             {
@@ -478,7 +478,7 @@ namespace ControlServiceUI
             }
         }
 
-        private async void RestartCS_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private async void RestartCS_Click(object sender, RoutedEventArgs e)
         {
             // Yellow marks a restart in progress until the awaited Restart returns and the tick
             // recolours the row.
@@ -487,7 +487,7 @@ namespace ControlServiceUI
             checkIsLaunched_Tick(this, null);
         }
 
-        private async void RestartAG_MouseLeftButtonDown(object sender, RoutedEventArgs e)
+        private async void RestartAG_Click(object sender, RoutedEventArgs e)
         {
             AGColor = Brushes.Yellow;
             ProcessAG = await LaunchModule.Restart(ProcessAG, MainWindow.AgentProcName);
